@@ -1,0 +1,192 @@
+/*
+ * Parses a comma-separated address header into Address and AddressGroup items and flattens them
+ * back to plain addresses. IAddress is the shared contract: Decode parses text into the object,
+ * and GetRecipients returns the plain addresses it stands for.
+ */
+using System;
+using System.Collections;
+
+namespace Alvono.Obretix.Mail {
+
+	public interface IAddress {
+		#region Functions
+
+		void Decode(string Input);
+
+		string Encode();
+
+		AddressList GetRecipients();
+		#endregion
+	}
+
+	public class AddressList : ArrayList, IAddress {
+		#region Members
+
+		/// <summary>
+		/// Raw text of the last decoded input, returned by ToString.
+		/// </summary>
+		private string value = string.Empty;
+		#endregion
+		#region Constructors
+
+		public AddressList() {
+		}
+
+		public AddressList(string input) {
+			#region Code
+			((IAddress)this).Decode(input);
+			#endregion
+
+		}
+
+		#endregion
+
+		#region Functions
+
+		/// <summary>
+		/// Adds the flattened addresses of the list, not the list itself; each must be an Address
+		/// or the foreach cast throws.
+		/// </summary>
+		public void Add(AddressList List) {
+			foreach(Address address in ((IAddress)List).GetRecipients()) {
+				Add(address);
+			}
+		}
+
+		public Address First() {
+			AddressList Recipients = ((IAddress)this).GetRecipients();
+			if (Recipients.Count > 0) {
+				return (Address)Recipients[0];
+			}
+			return null;
+		}
+
+		#endregion
+
+		#region Functions:IAddress implementation
+
+		void IAddress.Decode(string Input) {
+			#region Code
+
+			bool InsideQuote = false;
+			bool GroupMode = false;
+			bool StopDelimiterFound = false;
+			bool BackSlashFound = false;
+			bool CanSplit = true;
+			char SplitChar = (char)0;
+			System.Text.StringBuilder S = new System.Text.StringBuilder(Input.Trim());
+			System.Text.StringBuilder SB = new System.Text.StringBuilder();
+
+			value = Input;
+
+			// Loop
+			for(int CharPos = 0; CharPos < S.Length; CharPos++) {
+				SplitChar = S[CharPos];
+
+				// Decode 
+				#region Decode
+
+				// BackSlashFound
+				if (SplitChar == '\\') {
+					CanSplit = false;
+					if (BackSlashFound) {
+						SB.Append(SplitChar);
+					}
+					else {
+						BackSlashFound = true;
+					}
+				}
+				BackSlashFound = false;
+				// Split 
+				if (CanSplit) {
+					switch(SplitChar) {
+						case ':':
+							if (! InsideQuote) {
+								GroupMode = true;
+							}
+							SB.Append(SplitChar);
+							break;
+						case ',': 
+							if (! InsideQuote) {
+								if (GroupMode) {
+									SB.Append(SplitChar);
+								} 
+								else {
+									Add(new Address(SB.ToString()));
+									SB.Length = 0;
+								}
+							} 
+							else {
+								SB.Append(SplitChar);
+							}
+							break;
+						case ';': 
+							if (! InsideQuote) {
+								if (GroupMode) {
+									Add(new AddressGroup(SB.ToString()));
+								} 
+								else {
+									Add(new Address(SB.ToString()));
+								}
+								SB.Length = 0;
+							} 
+							else {
+								SB.Append(SplitChar);
+							}
+							break;
+						case '"':
+							InsideQuote = ! InsideQuote;
+							break;
+						default:
+							SB.Append(SplitChar);
+							break;
+					}
+				}
+
+				#endregion
+			}
+
+			if (SB.Length > 0) {
+				if (GroupMode) {
+					Add(new AddressGroup(SB.ToString()));
+				}
+				else {
+					Add(new Address(SB.ToString()));
+				}
+			}
+
+			#endregion
+		}
+
+		string IAddress.Encode() {
+			#region Code
+			return "";
+			#endregion
+		}
+
+		/// <summary>
+		/// Builds a new list and leaves the source items unchanged.
+		/// </summary>
+		AddressList IAddress.GetRecipients() {
+			#region Code
+
+			AddressList Recipients = new AddressList();
+
+			foreach (IAddress Adress in this) { 
+				foreach (IAddress Reciver in Adress.GetRecipients()) {
+					Recipients.Add(Reciver);
+				}
+			}
+
+			return Recipients;
+
+			#endregion
+		}
+
+		#endregion
+
+		public override string ToString() {
+			return value;
+		}
+	}
+}
