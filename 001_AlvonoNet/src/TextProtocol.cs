@@ -104,7 +104,8 @@ namespace Alvono.Net
 
 			this.commandDelay = commandDelay;
 
-			this.encoding = System.Text.Encoding.Default;
+			// Mono's default encoding is UTF-8 with a byte-order mark, which has no place on the wire.
+			this.encoding = System.Text.Encoding.Default is UTF8Encoding ? new UTF8Encoding(false) : System.Text.Encoding.Default;
 
 			this.useSsl = useSsl;
 			Trace.WriteLine(String.Format("{0}: Using {1} encoding", this, encoding.EncodingName));
@@ -189,7 +190,9 @@ namespace Alvono.Net
 		/// <returns>StreamWriter object</returns>
 		protected StreamWriter CreateWriter()
 		{
-			return new StreamWriter(this.Stream, encoding, this.ReceiveBufferSize);
+			StreamWriter writer = new StreamWriter(this.Stream, encoding, this.ReceiveBufferSize);
+			writer.NewLine = "\r\n";
+			return writer;
 		}
 
 
