@@ -275,6 +275,7 @@ namespace Alvono.Obretix
 				}
 
 				records.IsCompleted = completed;
+				if (completed) Activity.ReportMessage(mailbox.Id, file.Stream.Length);
 
 				if (completed && !mailbox.LeaveMessages)
 				{
