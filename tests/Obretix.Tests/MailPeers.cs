@@ -16,14 +16,11 @@ namespace Obretix.Tests
 	{
 		TcpListener listener;
 		public ArrayList Received = ArrayList.Synchronized(new ArrayList());
-		ArrayList clients = ArrayList.Synchronized(new ArrayList());
 
 		protected LoopbackPeer()
 		{
 			this.listener = new TcpListener(IPAddress.Loopback, 0);
 			this.listener.Start();
-			// a connection that the program leaves open is closed before its finalizer says QUIT
-			AppDomain.CurrentDomain.ProcessExit += new EventHandler(this.Stop);
 			Thread thread = new Thread(new ThreadStart(this.Accept));
 			thread.IsBackground = true;
 			thread.Start();
@@ -39,18 +36,9 @@ namespace Obretix.Tests
 			while (true)
 			{
 				TcpClient client = this.listener.AcceptTcpClient();
-				this.clients.Add(client);
 				Thread thread = new Thread(new ParameterizedThreadStart(this.Serve));
 				thread.IsBackground = true;
 				thread.Start(client);
-			}
-		}
-
-		void Stop(object sender, EventArgs e)
-		{
-			foreach (TcpClient client in this.clients.ToArray())
-			{
-				client.Close();
 			}
 		}
 
