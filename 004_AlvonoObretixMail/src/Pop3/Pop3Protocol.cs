@@ -152,10 +152,14 @@ namespace Alvono.Mail.Pop3 {
 		}
 
 		public override void Close() {
-			if (Connected) {
-				Execute(new Pop3Command(this, "QUIT"));
+			try {
+				if (Connected) {
+					Execute(new Pop3Command(this, "QUIT"));
+				}
 			}
-			base.Close();
+			finally {
+				base.Close();
+			}
 		}
 
 		public IMessageData GetMessageData(int index) {

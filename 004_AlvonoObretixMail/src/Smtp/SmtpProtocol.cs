@@ -124,10 +124,14 @@ namespace Alvono.Mail.Smtp {
 		}
 
 		public override void Close() {
-			if (Connected) {
-				Execute("QUIT");
+			try {
+				if (Connected) {
+					Execute("QUIT");
+				}
 			}
-			base.Close();
+			finally {
+				base.Close();
+			}
 		}
 
 		/// <summary>
