@@ -169,7 +169,8 @@ namespace Alvono.Mail.Pop3 {
 		}
 
 		public void SaveMessage(int index, Stream stream) {
-			Execute(new Pop3Command(this, String.Format("RETR {0}", index + 1), String.Format("RETR {0}", index + 1), stream));
+			string text = String.Format("RETR {0}", index + 1);
+			Execute(new Pop3Command(this, text, text, stream));
 		}
 
 		public void DeleteMessage(int index) {
