@@ -15,7 +15,7 @@ namespace Alvono.Obretix
 		ArrayList timers;
 		ArrayList sessions;
 		TimeSpan interval;
-		bool stopRequested = false;
+		bool stopRequested = true; // until a licensed Start, so that Continue cannot start the timers' sessions
 
 		public static string VersionCode 
 		{
