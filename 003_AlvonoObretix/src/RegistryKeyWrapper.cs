@@ -121,9 +121,13 @@ namespace Alvono.Obretix
 			rsetup.SetValue(DoNotClean, mailbox.LeaveMessages);
 			rsetup.SetValue(UseSslValue, mailbox.UseSsl);
 			
-			if (mailbox.Router is TemplateRouter)
+			if (mailbox.Router is TemplateRouter && ((TemplateRouter) mailbox.Router).Undeliverable != null)
 			{
 				rsetup.SetValue(UndeliverablesToValue, ((TemplateRouter) mailbox.Router).Undeliverable.Id.ToString("B"));
+			}
+			else
+			{
+				rsetup.DeleteValue(UndeliverablesToValue, false);
 			}
 
 			rsetup.Close();
