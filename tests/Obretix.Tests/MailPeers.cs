@@ -16,6 +16,8 @@ namespace Obretix.Tests
 	{
 		TcpListener listener;
 		public ArrayList Received = ArrayList.Synchronized(new ArrayList());
+		public int ReplyDelay = 0;
+		public DateTime Opened, Closed; // the last connection's start and QUIT
 
 		protected LoopbackPeer()
 		{
@@ -46,11 +48,14 @@ namespace Obretix.Tests
 		{
 			TcpClient client = (TcpClient)state;
 			NetworkStream stream = client.GetStream();
+			this.Opened = DateTime.Now;
 			Write(stream, Greeting);
 			string line;
 			while ((line = ReadLine(stream)) != null)
 			{
 				this.Received.Add(line);
+				if (line == "QUIT") this.Closed = DateTime.Now;
+				Thread.Sleep(this.ReplyDelay);
 				string reply = Reply(line, stream);
 				Write(stream, reply);
 				if (line == "QUIT") break;
@@ -99,7 +104,7 @@ namespace Obretix.Tests
 
 	public class Pop3Peer : LoopbackPeer
 	{
-		public ArrayList Messages = new ArrayList();
+		public ArrayList Messages = ArrayList.Synchronized(new ArrayList());
 		public ArrayList Deleted = new ArrayList();
 		public string Password = "secret";
 		ArrayList marked = new ArrayList();
@@ -114,12 +119,18 @@ namespace Obretix.Tests
 			string[] words = line.Split(' ');
 			switch (words[0])
 			{
+				case "USER":
+					// a connection that ended without QUIT deleted nothing
+					this.marked.Clear();
+					return "+OK";
 				case "PASS":
 					return words[1] == this.Password ? "+OK logged in" : "-ERR [AUTH] Authentication failed.";
 				case "STAT":
+					// messages marked for deletion are not counted
 					int size = 0;
 					foreach (string message in this.Messages) size += message.Length;
-					return String.Format("+OK {0} {1}", this.Messages.Count, size);
+					foreach (string message in this.marked) size -= message.Length;
+					return String.Format("+OK {0} {1}", this.Messages.Count - this.marked.Count, size);
 				case "UIDL":
 					return String.Format("+OK {0} uid-{1}", words[1], this.Messages[int.Parse(words[1]) - 1].GetHashCode());
 				case "RETR":
@@ -134,6 +145,7 @@ namespace Obretix.Tests
 						this.Messages.Remove(message);
 						this.Deleted.Add(message);
 					}
+					this.marked.Clear();
 					return "+OK bye";
 				default:
 					return "+OK";

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Alvono.Obretix;
 using Alvono.Obretix.Mail;
 using Microsoft.Win32;
@@ -11,7 +12,7 @@ using Xunit;
 
 namespace Obretix.Tests
 {
-	public class ServiceTests
+	public partial class ServiceTests
 	{
 		static ServiceTests()
 		{
@@ -39,11 +40,22 @@ namespace Obretix.Tests
 		}
 
 		[Fact]
-		public void StartIsRefusedWithoutLicence()
+		public void StartIsRefusedWithoutLicenceAndContinueForwardsNothing()
 		{
-			new Service().Start();
+			Pop3Peer pop3 = new Pop3Peer();
+			pop3.Messages.Add("Subject: unlicensed\r\n\r\nHi.\r\n");
+			SaveMailBoxes(CreateMailBox(pop3, new SmtpPeer()));
+			Setup.Current.SchedulerInterval = TimeSpan.FromMilliseconds(200);
+			Service service = new Service();
+
+			service.Start();
+			service.Pause();
+			service.Continue();
+			Thread.Sleep(1000);
+			service.Stop();
 
 			Assert.NotNull(LastEntry("Unlicensed copy of ObretixSvc/5.1.0. "));
+			Assert.Empty(pop3.Received);
 		}
 
 		[Fact]
