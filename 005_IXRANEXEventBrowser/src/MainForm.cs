@@ -404,6 +404,7 @@ namespace IXRANEX.EventBrowser
 			this.commandRefresh.Index = 4;
 			this.commandRefresh.Shortcut = System.Windows.Forms.Shortcut.F5;
 			this.commandRefresh.Text = "&Refresh";
+			this.commandRefresh.Click += new System.EventHandler(this.commandRefresh_Click);
 			// 
 			// menuItem11
 			// 
@@ -579,6 +580,11 @@ namespace IXRANEX.EventBrowser
 		{
 			buttonErrors.Pushed = !buttonErrors.Pushed;
 			commandErrors.Checked = buttonErrors.Pushed;
+			UpdateView();
+		}
+
+		private void commandRefresh_Click(object sender, System.EventArgs e)
+		{
 			UpdateView();
 		}
 
