@@ -8,6 +8,20 @@ using System.Threading;
 
 namespace Obretix.Tests
 {
+	public static class LocalEventLog
+	{
+		static LocalEventLog()
+		{
+			// Mono keeps event log entries only with a local store; a new folder a run
+			string folder = Path.Combine(Path.GetTempPath(), "obretix-tests-" + Guid.NewGuid().ToString("N"));
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
+		}
+
+		public static void Use()
+		{
+		}
+	}
+
 	/// <summary>
 	/// A mail server on loopback for the tests: it answers each connection on a thread of its own,
 	/// keeps every line it was sent, and leaves the answers to POP3 and SMTP below.

@@ -16,9 +16,7 @@ namespace Obretix.Tests
 	{
 		static ServiceTests()
 		{
-			// Mono keeps event log entries only with a local store; a new folder a run
-			string folder = Path.Combine(Path.GetTempPath(), "obretix-tests-" + Guid.NewGuid().ToString("N"));
-			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
+			LocalEventLog.Use();
 		}
 
 		static string LastEntry(string start)
