@@ -146,6 +146,7 @@ namespace Alvono.Obretix.Mail {
 			char[] Buffer = new char[BufferSize];
 			StreamReader S = new StreamReader(MessageData, TransportEncoding);
 			StreamWriter R = new StreamWriter(GetStream(), TransportEncoding);
+			R.NewLine = "\r\n";
 
 			if (AddHeader != null) {
 				foreach(string header in AddHeader) {

@@ -346,11 +346,11 @@ namespace Alvono.Obretix.Mail {
 		}
 
 		/// <summary>
-		/// Encoding.Default is the machine's ANSI code page, used both to encode commands and to
-		/// decode replies.
+		/// The machine's default code page, used both to encode commands and to decode replies;
+		/// where that is UTF-8 (Mono), without the byte-order mark that a writer would put on the wire.
 		/// </summary>
 		public Encoding TransportEncoding {
-			get { return System.Text.Encoding.Default; }
+			get { return System.Text.Encoding.Default is UTF8Encoding ? new UTF8Encoding(false) : System.Text.Encoding.Default; }
 		}
 
 		#endregion
