@@ -112,7 +112,10 @@ namespace Alvono.Obretix.Mail {
 									SB.Append(SplitChar);
 								} 
 								else {
-									Add(new Address(SB.ToString()));
+									// nothing stands before the comma that follows a group's semicolon
+									if (SB.Length > 0) {
+										Add(new Address(SB.ToString()));
+									}
 									SB.Length = 0;
 								}
 							} 
@@ -124,6 +127,7 @@ namespace Alvono.Obretix.Mail {
 							if (! InsideQuote) {
 								if (GroupMode) {
 									Add(new AddressGroup(SB.ToString()));
+									GroupMode = false;
 								} 
 								else {
 									Add(new Address(SB.ToString()));
