@@ -78,7 +78,8 @@ namespace Obretix.Tests
 		}
 
 		/// <summary>
-		/// Reads a line byte by byte, so that it fails on a line that does not end in CR LF.
+		/// Reads a line byte by byte, so that it fails on a line that does not end in CR LF, and keeps
+		/// every byte as one character (Latin-1), so that a byte-order mark shows.
 		/// </summary>
 		protected static string ReadLine(Stream stream)
 		{
@@ -90,7 +91,7 @@ namespace Obretix.Tests
 				{
 					byte[] bytes = line.ToArray();
 					if (bytes.Length == 0 || bytes[bytes.Length - 1] != '\r') throw new IOException("bare LF");
-					return Encoding.UTF8.GetString(bytes, 0, bytes.Length - 1);
+					return Encoding.GetEncoding(28591).GetString(bytes, 0, bytes.Length - 1);
 				}
 				line.WriteByte((byte)b);
 			}
@@ -171,6 +172,7 @@ namespace Obretix.Tests
 	{
 		public ArrayList Messages = ArrayList.Synchronized(new ArrayList());
 		public string RefusedRecipient = "refused@example.com";
+		public string RefusedSender = null;
 		int authStep = 0;
 
 		protected override string Greeting
@@ -187,6 +189,7 @@ namespace Obretix.Tests
 				return this.authStep > 0 ? "334 go on" : "235 Authenticated";
 			}
 			if (line.StartsWith("RCPT") && line.IndexOf(this.RefusedRecipient) >= 0) return "550 5.1.1 No such user";
+			if (line.StartsWith("MAIL") && this.RefusedSender != null && line.IndexOf(this.RefusedSender) >= 0) return "550 5.7.1 Sender refused";
 			if (line == "DATA")
 			{
 				Write(stream, "354 go ahead");
