@@ -134,10 +134,6 @@ namespace Obretix.Tests
 			string[] words = line.Split(' ');
 			switch (words[0])
 			{
-				case "USER":
-					// a connection that ended without QUIT deleted nothing
-					this.marked.Clear();
-					return "+OK";
 				case "PASS":
 					return words[1] == this.Password ? "+OK logged in" : "-ERR [AUTH] Authentication failed.";
 				case "STAT":
