@@ -21,6 +21,12 @@ namespace Alvono.Net
 		private event EventHandler reportActivity;
 		private bool isExecuting = false;
 
+		/// <summary>
+		/// Reads the responses of every command on the connection, so that lines it has buffered
+		/// beyond one command's response are read by the next command.
+		/// </summary>
+		private StreamReader reader;
+
 		
 		/// <summary>
 		/// Template to form protocol URL string.
@@ -209,10 +215,10 @@ namespace Alvono.Net
 				Send(command);
 
 				// Receiving data
-				StreamReader reader = new StreamReader(this.Stream, this.encoding, false, this.SendBufferSize);
+				if (this.reader == null) this.reader = new StreamReader(this.Stream, this.encoding, false, this.SendBufferSize);
 				while (command.IsWaiting)
 				{
-					String line = reader.ReadLine();
+					String line = this.reader.ReadLine();
 					if (line == null) break;
 
 					command.OnReceived(line);

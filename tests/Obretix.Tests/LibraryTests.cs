@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -16,6 +18,47 @@ namespace Obretix.Tests
 	/// </summary>
 	public class LibraryTests
 	{
+		#region 001: the line protocol
+
+		class LineClient : Alvono.Net.TextProtocol
+		{
+			public LineClient(int port) : base("127.0.0.1", port, false, TimeSpan.Zero)
+			{
+			}
+
+			public override string Name
+			{
+				get { return "line"; }
+			}
+
+			public string ReadResponse()
+			{
+				Alvono.Net.Command command = new Alvono.Net.Command(this, "");
+				Execute(command);
+				return command.Response[0];
+			}
+		}
+
+		[Fact]
+		public void LinesThatArriveTogetherAreReadByOneCommandEach()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			LineClient client = new LineClient(((IPEndPoint)listener.LocalEndpoint).Port);
+			client.ReceiveTimeout = 5000;
+			client.Open();
+			TcpClient server = listener.AcceptTcpClient();
+			byte[] lines = Encoding.ASCII.GetBytes("+OK one\r\n+OK two\r\n");
+			server.GetStream().Write(lines, 0, lines.Length);
+
+			Assert.Equal("+OK one", client.ReadResponse());
+			Assert.Equal("+OK two", client.ReadResponse());
+			server.Close();
+			listener.Stop();
+		}
+
+		#endregion
+
 		#region 004: the older SMTP client
 
 		static void SendWithOldClient(SmtpPeer smtp, string text)
