@@ -63,7 +63,7 @@ namespace Alvono.Obretix
 		{
 			stopRequested = true;
 
-			if (!thread.Join(5000)) thread.Abort();
+			if (thread.IsAlive && !thread.Join(5000)) thread.Abort();
 		}
 
 		void thread_Start()
@@ -109,37 +109,47 @@ namespace Alvono.Obretix
 			Pop3Protocol pop3 = new Pop3Protocol(mailbox, Setup.Current.Pop3CommandDelay);
 			pop3.ReportActivity += new EventHandler(protocol_ReportActivity);
 
-			Login(pop3);
-			total = GetStatistic(pop3);
-
-			Log.Report(LogSource, String.Format("Connected successfully to {0}. {1} message{2} ({3} B) awaiting.", mailbox.Name, total.Count, total.Count == 1 ? String.Empty : "s", total.Size), EventLogEntryType.Information);
-
-			TimeSpan keepAliveInterval = TimeSpan.FromSeconds(30);
-			Timer keepAliveTimer = new Timer(new TimerCallback(pop3_KeepAlive), pop3, keepAliveInterval, keepAliveInterval);
-
 			try
 			{
-				for (int messageNumber = 0; (messageNumber < total.Count) && (!stopRequested); messageNumber++)
-				{
-					TransferMessage(pop3, messageNumber);
-					lastActivity = DateTime.Now;
-
-					if (Setup.Current.NextMessageDelay > TimeSpan.Zero)
-					{
-						Thread.Sleep(Setup.Current.NextMessageDelay);
-					}
-				}
-
-				// update mailbox statistics to see if messages were left because they were delivered already
+				Login(pop3);
 				total = GetStatistic(pop3);
 
-				// if every message was processed, delete records
-				if (total.Count == 0) MessageRecords.Clear(mailbox.Id);
+				Log.Report(LogSource, String.Format("Connected successfully to {0}. {1} message{2} ({3} B) awaiting.", mailbox.Name, total.Count, total.Count == 1 ? String.Empty : "s", total.Size), EventLogEntryType.Information);
+
+				TimeSpan keepAliveInterval = TimeSpan.FromSeconds(30);
+				Timer keepAliveTimer = new Timer(new TimerCallback(pop3_KeepAlive), pop3, keepAliveInterval, keepAliveInterval);
+
+				try
+				{
+					for (int messageNumber = 0; (messageNumber < total.Count) && (!stopRequested); messageNumber++)
+					{
+						TransferMessage(pop3, messageNumber);
+						lastActivity = DateTime.Now;
+
+						if (Setup.Current.NextMessageDelay > TimeSpan.Zero)
+						{
+							Thread.Sleep(Setup.Current.NextMessageDelay);
+						}
+					}
+
+					// update mailbox statistics to see if messages were left because they were delivered already
+					total = GetStatistic(pop3);
+
+					// if every message was processed, delete records
+					if (total.Count == 0) MessageRecords.Clear(mailbox.Id);
+				}
+				finally
+				{
+					// dispose the keep alive timer
+					keepAliveTimer.Dispose();
+				}
 			}
-			finally
+			catch
 			{
-				// dispose the keep alive timer
-				keepAliveTimer.Dispose();
+				// the error ends the session: drop the connection without QUIT, which a server that does not answer
+				// would hold up; messages it leaves marked for deletion are deleted by the next session as delivered
+				((TcpClient)pop3).Close();
+				throw;
 			}
 
 			Logout(pop3);
@@ -250,46 +260,51 @@ namespace Alvono.Obretix
 			if (!records.IsCompleted)			
 			{
 				TemporaryFile file = Download(pop3, messageNumber);
-				file.Open();
-
-				Header header = new Header(messageId, file.Stream);
-
-				Delivery[] deliveries = mailbox.GetDeliveries(header, file.Stream, new EventHandler(protocol_ReportActivity));
-
-				bool completed = true;
-				StringBuilder deliveryReport = new StringBuilder();
-				foreach (Delivery d in deliveries)
+				try
 				{
-					if (!records[d.Address])
-					{
-						d.Process();
-						deliveryReport.Append(d + "\n");
+					file.Open();
 
-						if (d.Failed) completed = false;
-						else records[d.Address] = true;
-					}
-					else
+					Header header = new Header(messageId, file.Stream);
+
+					Delivery[] deliveries = mailbox.GetDeliveries(header, file.Stream, new EventHandler(protocol_ReportActivity));
+
+					bool completed = true;
+					StringBuilder deliveryReport = new StringBuilder();
+					foreach (Delivery d in deliveries)
 					{
-						deliveryReport.AppendFormat("{0}:\nAlready delivered. Skipping.\n", d.Address);
+						if (!records[d.Address])
+						{
+							d.Process();
+							deliveryReport.Append(d + "\n");
+
+							if (d.Failed) completed = false;
+							else records[d.Address] = true;
+						}
+						else
+						{
+							deliveryReport.AppendFormat("{0}:\nAlready delivered. Skipping.\n", d.Address);
+						}
 					}
+
+					records.IsCompleted = completed;
+					if (completed) Activity.ReportMessage(mailbox.Id, file.Stream.Length);
+
+					if (completed && !mailbox.LeaveMessages)
+					{
+						Delete(pop3, messageNumber);				
+					}
+
+					Log.Report(
+						LogSource, 
+						String.Format("Report for message {0} of {1} from {2}.\n\nDelivery report:\nStatus: {3}\n{4}\nMessage details:\nId: {5} ({6})\nSize: {7}\nSubject: {8}\nFrom: {9}\nTo: {10}\nCc: {11}",
+						messageNumber + 1, total.Count, mailbox.Name, completed ? "Completed" : "Not completed", deliveryReport,
+						header.MessageId, messageId, file.Stream.Length, header.Subject, header.From, header.To, header.Cc),
+						completed ? EventLogEntryType.SuccessAudit : EventLogEntryType.Warning);
 				}
-
-				records.IsCompleted = completed;
-				if (completed) Activity.ReportMessage(mailbox.Id, file.Stream.Length);
-
-				if (completed && !mailbox.LeaveMessages)
+				finally
 				{
-					Delete(pop3, messageNumber);				
+					file.CleanUp();
 				}
-
-				Log.Report(
-					LogSource, 
-					String.Format("Report for message {0} of {1} from {2}.\n\nDelivery report:\nStatus: {3}\n{4}\nMessage details:\nId: {5} ({6})\nSize: {7}\nSubject: {8}\nFrom: {9}\nTo: {10}\nCc: {11}",
-					messageNumber + 1, total.Count, mailbox.Name, completed ? "Completed" : "Not completed", deliveryReport,
-					header.MessageId, messageId, file.Stream.Length, header.Subject, header.From, header.To, header.Cc),
-					completed ? EventLogEntryType.SuccessAudit : EventLogEntryType.Warning);
-
-				file.CleanUp();
 				return;
 			}
 			
