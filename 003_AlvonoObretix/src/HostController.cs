@@ -72,10 +72,9 @@ namespace Alvono.Obretix
 
 		void RestartService()
 		{
-			controller.Stop();
-
 			try
 			{
+				controller.Stop();
 				controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(WaitTimeout));
 				controller.Start();
 			}
