@@ -200,10 +200,11 @@ namespace Alvono.Obretix
             isRunning = true;
             Log.Report("ObretixSvc", String.Format("Started mail transfer session for {0}.", mailBox.Name), EventLogEntryType.Information);
 
+            Pop3Protocol pop3 = null;
             try
             {
                 //instantiate POP3 protocol handler
-                Pop3Protocol pop3 = new Pop3Protocol(mailBox);
+                pop3 = new Pop3Protocol(mailBox);
                 
                 //connect to POP3 server
                 Login(pop3);
@@ -263,6 +264,10 @@ namespace Alvono.Obretix
 
                     e = e.InnerException;
                 }
+
+                // the failed session's connection is closed without QUIT, which could fail in turn
+                if (pop3 != null)
+                    ((System.Net.Sockets.TcpClient)pop3).Close();
 
                 //report failed transfer
                 Activity.ReportFailure(mailBox.Id, exception);
@@ -420,70 +425,74 @@ namespace Alvono.Obretix
             {
                 //download message
                 TemporaryFile file = Download(pop3, messageNumber);
-
-                //instantiate message
-                Header message = new Header(id, file.Stream);
-                // The header and the deliveries read the same stream.
-                Delivery[] deliveries = mailBox.GetDeliveries(message, file.Stream);
-                bool completed = true;
-
-                //form a delivery report
-                StringBuilder deliveryReport = new StringBuilder();
-
-                // The uidl indexer tells whether an address was already served in an earlier
-                // session. Such recipients are only noted in the report.
-                foreach (Delivery delivery in deliveries)
+                try
                 {
-                    //check if it was not already delivered to that recpient
-                    if (!uidl[delivery.Address])
+                    //instantiate message
+                    Header message = new Header(id, file.Stream);
+                    // The header and the deliveries read the same stream.
+                    Delivery[] deliveries = mailBox.GetDeliveries(message, file.Stream);
+                    bool completed = true;
+
+                    //form a delivery report
+                    StringBuilder deliveryReport = new StringBuilder();
+
+                    // The uidl indexer tells whether an address was already served in an earlier
+                    // session. Such recipients are only noted in the report.
+                    foreach (Delivery delivery in deliveries)
                     {
-                        //process delivery
-                        delivery.Process();
-                        // The POP3 connection is kept alive after each delivery so a slow SMTP
-                        // delivery does not let the server drop the idle session.
-                        pop3.KeepAlive();
-
-                        //append delivery report line
-                        deliveryReport.Append(delivery.ToString() + "\n");
-
-                        //disable Mark as completed flag
-                        if (delivery.Failed)
+                        //check if it was not already delivered to that recpient
+                        if (!uidl[delivery.Address])
                         {
-                            // A single failed recipient leaves the message on the server.
-                            // Recipients that succeeded are still recorded, so the next session
-                            // retries only the failed ones.
-                            completed = false;
+                            //process delivery
+                            delivery.Process();
+                            // The POP3 connection is kept alive after each delivery so a slow SMTP
+                            // delivery does not let the server drop the idle session.
+                            pop3.KeepAlive();
+
+                            //append delivery report line
+                            deliveryReport.Append(delivery.ToString() + "\n");
+
+                            //disable Mark as completed flag
+                            if (delivery.Failed)
+                            {
+                                // A single failed recipient leaves the message on the server.
+                                // Recipients that succeeded are still recorded, so the next session
+                                // retries only the failed ones.
+                                completed = false;
+                            }
+                            else
+                            {
+                                //mark record as delivered
+                                uidl[delivery.Address] = true;
+                            }
                         }
                         else
                         {
-                            //mark record as delivered
-                            uidl[delivery.Address] = true;
+                            deliveryReport.AppendFormat("{0}:\nAlready delivered. Skipping.\n", delivery.Address);
                         }
                     }
-                    else
-                    {
-                        deliveryReport.AppendFormat("{0}:\nAlready delivered. Skipping.\n", delivery.Address);
-                    }
+
+                    //save updated records
+                    uidl.IsCompleted = completed;
+
+                    // A message is deleted only when every recipient succeeded in this session or in
+                    // an earlier one.
+                    if (completed)
+                        Delete(pop3, messageNumber);
+
+                    //trace message details
+                    Log.Report("ObretixSvc", String.Format(
+                        "Report for message {0} of {1} from {2}.\n\n" +
+                        "Delivery report:\nStatus: {3}\n{4}\nMessage details:\nId: {5} ({6})\nSize: {7}\nSubject: {8}\nFrom: {9}\nTo: {10}\nCc: {11}",
+                        messageNumber + 1, total.Count, mailBox.Name, (completed ? "Completed" : "Not completed"), deliveryReport, message.MessageId, id, file.Stream.Length, message.Subject, message.From,
+                        message.To, message.Cc),
+                        completed ? EventLogEntryType.Information : EventLogEntryType.Warning);
                 }
-
-                //save updated records
-                uidl.IsCompleted = completed;
-
-                // A message is deleted only when every recipient succeeded in this session or in
-                // an earlier one.
-                if (completed)
-                    Delete(pop3, messageNumber);
-
-                //trace message details
-                Log.Report("ObretixSvc", String.Format(
-                    "Report for message {0} of {1} from {2}.\n\n" +
-                    "Delivery report:\nStatus: {3}\n{4}\nMessage details:\nId: {5} ({6})\nSize: {7}\nSubject: {8}\nFrom: {9}\nTo: {10}\nCc: {11}",
-                    messageNumber + 1, total.Count, mailBox.Name, (completed ? "Completed" : "Not completed"), deliveryReport, message.MessageId, id, file.Stream.Length, message.Subject, message.From,
-                    message.To, message.Cc),
-                    completed ? EventLogEntryType.Information : EventLogEntryType.Warning);
-                // The temporary file is cleaned up only on this path. An exception thrown earlier
-                // in this method skips this line.
-                file.CleanUp();
+                finally
+                {
+                    // cleaned up also when an exception ends the processing of the message
+                    file.CleanUp();
+                }
 
                 return;
             }
