@@ -261,6 +261,8 @@ namespace Alvono.Obretix
 			rsetup.SetValue(DisableReportingValue, disableReporting);
 			rsetup.SetValue(IntervalValue, (int) schedulerInterval.TotalMinutes);
 			rsetup.SetValue(SessionTimeoutValue, (int) sessionTimeout.TotalMinutes);
+			rsetup.SetValue(Pop3CommandDelayValue, (int) pop3CommandDelay.TotalMilliseconds);
+			rsetup.SetValue(NextMessageDelayValue, (int) nextMessageDelay.TotalMilliseconds);
 			
 			RegistryKey rsmtpsetup = rsetup.CreateSubKey(SMTPKey);
 			RegistryKey rpop3setup = rsetup.CreateSubKey(POP3Key);

@@ -28,6 +28,8 @@ namespace Obretix.Tests
 			setup.MailBoxes.Add(carol.Id, carol);
 			setup.SessionTimeout = TimeSpan.FromMinutes(7);
 			setup.DisableConcurrentConnections = true;
+			setup.Pop3CommandDelay = TimeSpan.FromMilliseconds(200);
+			setup.NextMessageDelay = TimeSpan.FromSeconds(1);
 			setup.Save();
 
 			Setup read = new Setup();
@@ -40,6 +42,8 @@ namespace Obretix.Tests
 			Assert.Equal("bob@example.com", ((MailBoxRouter)((MailBox)read.MailBoxes[alice.Id]).Router).Account.Address);
 			Assert.Equal(TimeSpan.FromMinutes(7), read.SessionTimeout);
 			Assert.True(read.DisableConcurrentConnections);
+			Assert.Equal(TimeSpan.FromMilliseconds(200), read.Pop3CommandDelay);
+			Assert.Equal(TimeSpan.FromSeconds(1), read.NextMessageDelay);
 			Assert.Equal(new string[] { "mail.example.org", "pop.example.net" }, read.IncomingServers);
 			Assert.Equal(new string[] { "bob@example.com", "postmaster@example.org" }, read.DeliveryAddresses);
 			Assert.Equal(new string[] { "example.com", "example.org" }, read.DomainNames);
@@ -50,6 +54,7 @@ namespace Obretix.Tests
 			Assert.Equal("s3cr3t", Encryption.DecryptHex(password));
 
 			read.MailBoxes.Remove(carol.Id);
+			read.Pop3CommandDelay = read.NextMessageDelay = TimeSpan.Zero;
 			read.Save();
 
 			Assert.Equal(new string[] { alice.Id.ToString("B") }, pop3.GetSubKeyNames());
