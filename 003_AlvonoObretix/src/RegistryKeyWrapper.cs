@@ -27,6 +27,7 @@ namespace Alvono.Obretix
 			account.Login = Encryption.DecryptHex(SafeRegistry.ReadString(Registry, LoginValue, ""));
 			account.Password = Encryption.DecryptHex(SafeRegistry.ReadString(Registry, PasswordValue, ""));
 			account.UseSsl = SafeRegistry.ReadBool(Registry, UseSslValue, false);
+			if (Registry != null) Registry.Close();
 			
 			return account;
 		}
@@ -98,6 +99,7 @@ namespace Alvono.Obretix
 						result.Router = new MailBoxRouter(account);
 					}
 				}
+				Registry.Close();
 			
 				return result;
 			}

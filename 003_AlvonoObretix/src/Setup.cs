@@ -222,6 +222,11 @@ namespace Alvono.Obretix
 					rpop3setup.Close();
 					rsmtpsetup.Close();
 				}
+				else
+				{
+					if (rpop3setup != null) rpop3setup.Close();
+					if (rsmtpsetup != null) rsmtpsetup.Close();
+				}
 
 				rsetup.Close();
 			}
