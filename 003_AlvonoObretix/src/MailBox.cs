@@ -87,7 +87,7 @@ namespace Alvono.Obretix
 				}
 				return new ArrayList(List.Values);
 			}
-			return null;
+			throw new ApplicationException(String.Format("No forward target is set for {0}.", Name));
 		}
 
 		public override string ToString()

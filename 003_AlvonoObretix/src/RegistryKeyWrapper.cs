@@ -119,7 +119,7 @@ namespace Alvono.Obretix
 			rsetup.SetValue(PasswordValue, Encryption.EncryptHex(mailbox.Password));
 			rsetup.SetValue(PortValue, mailbox.Port);
 			rsetup.SetValue(ServerValue, mailbox.Host);
-			rsetup.SetValue(ForwardToValue, mailbox.Router.Id);
+			rsetup.SetValue(ForwardToValue, mailbox.Router != null ? mailbox.Router.Id : "");
 			rsetup.SetValue(DoNotClean, mailbox.LeaveMessages);
 			rsetup.SetValue(UseSslValue, mailbox.UseSsl);
 			
@@ -133,7 +133,7 @@ namespace Alvono.Obretix
 			}
 
 			rsetup.Close();
-			mailbox.Router.Save(registrySmtp);
+			if (mailbox.Router != null) mailbox.Router.Save(registrySmtp);
 		}
 	}
 }

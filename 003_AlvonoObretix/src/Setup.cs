@@ -241,6 +241,7 @@ namespace Alvono.Obretix
 			foreach (MailBox mailbox in MailBoxes.Values)
 			{
 				usedEntries.Add(mailbox.Id.ToString("b"), mailbox.Id.ToString("b"));
+				if (mailbox.Router == null) continue;
 				foreach (string accountId in mailbox.Router.AccountIds)
 				{
 					usedEntries.Add(accountId, accountId);
@@ -324,6 +325,7 @@ namespace Alvono.Obretix
 
 				foreach (MailBox mailbox in MailBoxes.Values)
 				{
+					if (mailbox.Router == null) continue;
 					foreach (string address in mailbox.Router.DeliveryAddresses)
 					{
 						if (!array.Contains(address))
@@ -349,6 +351,7 @@ namespace Alvono.Obretix
 
 				foreach (MailBox mailbox in MailBoxes.Values)
 				{
+					if (mailbox.Router == null) continue;
 					foreach (string domain in mailbox.Router.DomainNames)
 					{
 						if (!array.Contains(domain))
@@ -374,6 +377,7 @@ namespace Alvono.Obretix
 
 				foreach (MailBox mailbox in MailBoxes.Values)
 				{
+					if (mailbox.Router == null) continue;
 					foreach (string server in mailbox.Router.OutgoingServers)
 					{
 						if (!array.Contains(server))

@@ -31,7 +31,7 @@ namespace Obretix.Tests
 		TcpListener listener;
 		public ArrayList Received = ArrayList.Synchronized(new ArrayList());
 		public int ReplyDelay = 0;
-		public DateTime Opened, Closed; // the last connection's start and QUIT
+		public DateTime Opened, Closed, Ended; // the last connection's start, QUIT and end
 
 		protected LoopbackPeer()
 		{
@@ -74,6 +74,7 @@ namespace Obretix.Tests
 				Write(stream, reply);
 				if (line == "QUIT") break;
 			}
+			this.Ended = DateTime.Now;
 			client.Close();
 		}
 

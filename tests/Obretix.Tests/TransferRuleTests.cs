@@ -96,6 +96,24 @@ namespace Obretix.Tests
 			Assert.Empty(smtp.Messages);
 		}
 
+		[Fact]
+		public void MailboxWithoutForwardTargetIsSavedAndKeepsItsMessagesAndClosesTheConnection()
+		{
+			Pop3Peer pop3 = new Pop3Peer();
+			pop3.Messages.Add("Subject: kept\r\n\r\nHi.\r\n");
+			MailBox saved = new MailBox("Unrouted", "127.0.0.1", pop3.Port, false, "alice", "secret");
+			SaveMailBoxes(saved);
+			MailBox mailbox = (MailBox)new Setup().MailBoxes[saved.Id];
+
+			new Session(mailbox).Execute();
+			Thread.Sleep(500);
+
+			Assert.Null(mailbox.Router);
+			Assert.Single(pop3.Messages);
+			Assert.NotNull(LastEntry("No forward target is set for Unrouted."));
+			Assert.True(pop3.Ended > pop3.Opened);
+		}
+
 		#endregion
 
 		#region Partial failure, retry and leaving messages
