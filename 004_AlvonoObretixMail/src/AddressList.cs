@@ -86,14 +86,17 @@ namespace Alvono.Obretix.Mail {
 				// Decode 
 				#region Decode
 
-				// BackSlashFound
-				if (SplitChar == '\\') {
+				// BackSlashFound: a backslash and the character after it are kept, for Address to decode, and not split on
+				CanSplit = true;
+				if (SplitChar == '\\' || BackSlashFound) {
 					CanSplit = false;
 					if (BackSlashFound) {
 						SB.Append(SplitChar);
 					}
 					else {
+						SB.Append(SplitChar);
 						BackSlashFound = true;
+						continue;
 					}
 				}
 				BackSlashFound = false;

@@ -117,8 +117,9 @@ namespace Alvono.Obretix.Mail {
 				// Decode 
 				#region Decode
 
-				// BackSlashFound
-				if (SplitChar == '"') {
+				// BackSlashFound: the backslash is dropped, and the character after it is taken as it is
+				CanSplit = true;
+				if (SplitChar == '\\' || BackSlashFound) {
 					CanSplit = false;
 					if (BackSlashFound) {
 						if (CurrentString != null) { 
@@ -127,6 +128,7 @@ namespace Alvono.Obretix.Mail {
 					}
 					else {
 						BackSlashFound = true;
+						continue;
 					}
 				}
 				BackSlashFound = false;

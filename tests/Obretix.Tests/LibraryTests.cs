@@ -119,6 +119,13 @@ namespace Obretix.Tests
 			foreach (Address address in header.GetRecipients()) recipients.Append(address.Display + "<" + address.Value + ">");
 			Assert.Equal("Dan<dan@example.com>Eve, Ops<eve@other.org><fay@example.com><kim@example.com><gil@example.com>Hal<hal@example.com><ivy@example.net><joe@example.com>", recipients.ToString());
 
+			Header escaped = new Header("2", new MemoryStream(Encoding.ASCII.GetBytes("To: \"Pat \\\"P\\\" O'Neil\" <pat@example.com>, ivy@example.net\r\n\r\n")));
+			recipients.Length = 0;
+			foreach (Address address in escaped.GetRecipients()) recipients.Append(address.Display + "<" + address.Value + ">");
+			Assert.Equal("Pat \"P\" O'Neil<pat@example.com><ivy@example.net>", recipients.ToString());
+			Address quoted = new Address("\"Eve, Ops\" <eve@other.org>");
+			Assert.Equal("Eve, Ops|eve@other.org", quoted.Display + "|" + quoted.Value);
+
 			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
 			try
