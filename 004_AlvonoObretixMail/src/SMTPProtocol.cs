@@ -154,15 +154,25 @@ namespace Alvono.Obretix.Mail {
 				}
 			}
 
+			// A line that starts with "." gets another one (dot-stuffing), so that no line of the data
+			// ends it early.
 			int BytesRead = 0;
+			bool LineStart = true;
 			do {
 				BytesRead = S.Read(Buffer, 0, Buffer.Length);
-				if (BytesRead > 0) {
-					R.Write(Buffer, 0, BytesRead);
+				for (int i = 0; i < BytesRead; i++) {
+					if (LineStart && Buffer[i] == '.') {
+						R.Write('.');
+					}
+					R.Write(Buffer[i]);
+					LineStart = Buffer[i] == '\n';
 				}
 			} while(BytesRead > 0);
-			// Flushing before the terminator puts all buffered text on the socket ahead of it; the
-			// "." stands on its own line only if the data ended with CR LF.
+			// Data that does not end with a line break gets one, so that the "." stands on its own
+			// line; flushing before the terminator puts all buffered text on the socket ahead of it.
+			if (! LineStart) {
+				R.WriteLine();
+			}
 			R.Flush();
 			SendCommand(".");
 			if (! Status.Positive) {

@@ -77,8 +77,10 @@ namespace Obretix.Tests
 			string text = "Subject: old\r\n\r\nHello.\r\n";
 
 			SendWithOldClient(smtp, text);
+			SendWithOldClient(smtp, "Subject: dots\r\n\r\n.a dotted line\r\nno line break");
 
 			Assert.Equal("X-Forwarded: yes\r\n" + text, smtp.Messages[0]);
+			Assert.Equal("X-Forwarded: yes\r\nSubject: dots\r\n\r\n..a dotted line\r\nno line break\r\n", smtp.Messages[1]);
 			Assert.True(smtp.Received.Contains("MAIL FROM: <carol@example.org>"));
 			Assert.True(smtp.Received.Contains("RCPT TO: <bob@example.com>"));
 			Assert.Equal("QUIT", smtp.Received[smtp.Received.Count - 1]);
