@@ -1,8 +1,8 @@
 /*
  * Runs a line-based text dialogue with a server over a TcpClient. Login connects to the stored
  * host and port and reads the greeting. SendCommand writes a line ending in CR LF, polls Read
- * until a non-empty line arrives, and hands that line to the Status object that a subclass
- * installs. Read waits for data by polling, and Response pulls the data byte by byte up to a
+ * until a non-empty line that is not a continuation line arrives, and hands that line to the
+ * Status object that a subclass installs. Read waits for data by polling, and Response pulls the data byte by byte up to a
  * carriage return. GetErrorDescription turns a Winsock error number into readable text.
  */
 using System;
@@ -227,10 +227,13 @@ namespace Alvono.Obretix.Mail {
 		#region Functions:Protocol
 
 		public virtual void Login() {
-			// The greeting is consumed here so the first command's reply is not mistaken for it;
-			// it is read but never passed to Status.
+			// The greeting is consumed here, with its continuation lines ("220-..."), so the first
+			// command's reply is not mistaken for it; it is read but never passed to Status.
 			Connect(HostName, ServicePort);
-			Read();
+			string Greeting;
+			do {
+				Greeting = Read();
+			} while (Greeting.Length > 3 && Greeting[3] == '-');
 		}
 
 		public virtual void Logout() {
@@ -308,11 +311,11 @@ namespace Alvono.Obretix.Mail {
 
 			WriteLine(Command);
 			Thread.Sleep(100);
-			// Empty lines are skipped, and only one non-empty line is taken, so further lines of a
-			// multi-line reply stay in the stream for the next read.
+			// Empty lines are skipped, and so are the continuation lines of a multi-line reply
+			// ("250-..."): its last line is the one taken.
 			do {
 				Response = Read();
-			} while (Response == "");
+			} while (Response == "" || (Response.Length > 3 && Response[3] == '-'));
 			// Status is null in the base class, so replies are parsed only when a subclass has set
 			// one.
 			if (Status != null) {

@@ -101,6 +101,22 @@ namespace Obretix.Tests
 			Assert.True(smtp.Received.Contains("MAIL FROM: <bob@example.com>"));
 		}
 
+		[Fact]
+		public void OldSmtpClientReadsMultiLineRepliesWhole()
+		{
+			SmtpPeer smtp = new SmtpPeer();
+			smtp.GreetingText = "220-peer\r\n220 ready";
+			SMTPProtocol client = new SMTPProtocol("127.0.0.1", smtp.Port);
+
+			client.Login();
+			Assert.Equal(250, client.Status.Code);
+			client.SendCommand("EHLO test");
+			Assert.Equal("AUTH LOGIN", client.Status.Message);
+			client.SendCommand("NOOP");
+			Assert.Equal("OK", client.Status.Message);
+			client.Logout();
+		}
+
 		#endregion
 
 		#region 004: parsing, encoding and contents

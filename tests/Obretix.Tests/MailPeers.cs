@@ -170,11 +170,12 @@ namespace Obretix.Tests
 		public ArrayList Messages = ArrayList.Synchronized(new ArrayList());
 		public string RefusedRecipient = "refused@example.com";
 		public string RefusedSender = null;
+		public string GreetingText = "220 peer ready";
 		int authStep = 0;
 
 		protected override string Greeting
 		{
-			get { return "220 peer ready"; }
+			get { return this.GreetingText; }
 		}
 
 		protected override string Reply(string line, Stream stream)
