@@ -51,9 +51,9 @@ namespace Alvono.Obretix.Mail {
 				byte code = System.Convert.ToByte(chars[charIndex]);
 				if (NeedsEncoding(code)) {
 					encoded.Length = 0;
-					// Hex digits come out lowercase and always number two, because only 61 and 128
-					// to 255 reach here: '=' becomes "=3d" and 233 becomes "=e9".
-					encoded.AppendFormat("={0}", System.Convert.ToString(code, 16));
+					// Hex digits come out uppercase and always number two, because only 61 and 128
+					// to 255 reach here: '=' becomes "=3D" and 233 becomes "=E9".
+					encoded.AppendFormat("={0}", System.Convert.ToString(code, 16).ToUpper());
 					for (int j = 0; j < encoded.Length; j++) {
 						bytes[byteIndex] = (byte)encoded[j];
 						byteIndex = byteIndex + 1;

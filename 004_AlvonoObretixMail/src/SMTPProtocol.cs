@@ -45,6 +45,7 @@ namespace Alvono.Obretix.Mail {
 			// The first three characters must be the numeric code, or the whole reply becomes the
 			// exception message. Codes below 400 count as positive, so 250 and 354 pass while 450
 			// and 550 fail. The message starts at index 4, after the code and its separator.
+			text = Text;
 			try {
 				code = int.Parse(Text.Substring(0, 3));
 			} 
@@ -52,7 +53,7 @@ namespace Alvono.Obretix.Mail {
 				throw new SMTPProtocolException(Text);
 			}
 			positive = (Code / 100) < 4;
-			message = Text.Substring(4);
+			message = Text.Length > 4 ? Text.Substring(4) : "";
 		}
 
 		#endregion
@@ -95,6 +96,7 @@ namespace Alvono.Obretix.Mail {
 			// Uses the local machine name from DNS as the HELO argument.
 			SendCommand(string.Format("HELO {0}", System.Net.Dns.GetHostName()));
 			if (! Status.Positive) {
+				base.Logout();
 				throw new SMTPProtocolException(Status.Message);
 			}
 

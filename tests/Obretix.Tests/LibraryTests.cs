@@ -164,7 +164,7 @@ namespace Obretix.Tests
 			char[] chars = "a=b caf\u00e9".ToCharArray();
 			byte[] bytes = new byte[encoder.GetByteCount(chars, 0, chars.Length, true)];
 			Assert.Equal(bytes.Length, encoder.GetBytes(chars, 0, chars.Length, bytes, 0, true));
-			Assert.Equal("a=3db caf=e9", Encoding.ASCII.GetString(bytes));
+			Assert.Equal("a=3Db caf=E9", Encoding.ASCII.GetString(bytes));
 			Assert.Throws<OverflowException>(delegate { encoder.GetByteCount(new char[] { '\u20ac' }, 0, 1, true); });
 
 			MultiplePartContent mixed = new MultiplePartContent();
