@@ -86,15 +86,13 @@ namespace Alvono.Obretix.Mail {
 				// Decode 
 				#region Decode
 
-				// BackSlashFound: a backslash and the character after it are kept, for Address to decode, and not split on
+				// BackSlashFound: a backslash and the character after it are kept, for Address to
+				// decode, and not split on
 				CanSplit = true;
 				if (SplitChar == '\\' || BackSlashFound) {
 					CanSplit = false;
-					if (BackSlashFound) {
-						SB.Append(SplitChar);
-					}
-					else {
-						SB.Append(SplitChar);
+					SB.Append(SplitChar);
+					if (! BackSlashFound) {
 						BackSlashFound = true;
 						continue;
 					}

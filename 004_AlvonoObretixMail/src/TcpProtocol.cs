@@ -2,8 +2,9 @@
  * Runs a line-based text dialogue with a server over a TcpClient. Login connects to the stored
  * host and port and reads the greeting. SendCommand writes a line ending in CR LF, polls Read
  * until a non-empty line that is not a continuation line arrives, and hands that line to the
- * Status object that a subclass installs. Read waits for data by polling, and Response pulls the data byte by byte up to a
- * carriage return. GetErrorDescription turns a Winsock error number into readable text.
+ * Status object that a subclass installs. Read waits for data by polling, and Response pulls
+ * the data byte by byte up to a carriage return. GetErrorDescription turns a Winsock error
+ * number into readable text.
  */
 using System;
 using System.IO;
