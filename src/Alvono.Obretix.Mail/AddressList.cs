@@ -3,7 +3,6 @@
  * back to plain addresses. IAddress is the shared contract: Decode parses text into the object,
  * and GetRecipients returns the plain addresses it stands for.
  */
-using System;
 using System.Collections;
 
 namespace Alvono.Obretix.Mail {

@@ -3,7 +3,6 @@
  * application/octet-stream with Base64 encoding. Mime lists the content type strings the library
  * uses.
  */
-using System;
 using System.IO;
 
 namespace Alvono.Obretix.Mail {

@@ -4,7 +4,6 @@
  * one byte. GetByteCount predicts exactly what GetBytes writes, and neither keeps state between
  * calls, so flush has no effect.
  */
-using System;
 using System.Text;
 
 namespace Alvono.Obretix.Mail {

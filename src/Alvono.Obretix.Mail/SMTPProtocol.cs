@@ -3,9 +3,7 @@
  * walks MAIL FROM, RCPT TO and DATA for one recipient, and Logout sends QUIT. Each step checks
  * Status.Positive after SendCommand and throws SMTPProtocolException on a negative reply.
  */
-using System;
 using System.IO;
-using System.Text;
 
 namespace Alvono.Obretix.Mail {
 	#region SMTPProtocolException

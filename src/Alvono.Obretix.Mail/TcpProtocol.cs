@@ -7,7 +7,6 @@
  * number into readable text.
  */
 using System;
-using System.IO;
 using System.Text;
 using System.Net.Sockets;
 using System.Threading;

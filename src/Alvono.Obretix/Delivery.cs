@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Net;
 using System.Diagnostics;
-using System.ServiceProcess;
 using System.IO;
 using Alvono.Obretix.Mail;
 

@@ -2,8 +2,6 @@ using System;
 using System.ServiceProcess;
 using System.Threading;
 
-using Alvono.Obretix;
-
 namespace Alvono.Obretix
 {
 	public class HostController

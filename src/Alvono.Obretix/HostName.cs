@@ -1,8 +1,4 @@
 using System;
-using System.Security;
-using System.Security.Principal;
-using System.Security.AccessControl;
-using System.Security.Permissions;
 
 namespace Alvono.Obretix
 {

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Resources;
-using System.Reflection;
 
 namespace Alvono.Obretix
 {

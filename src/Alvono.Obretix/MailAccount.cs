@@ -1,11 +1,8 @@
 using System;
-using System.Security.Cryptography;
 
 using Alvono.Obretix.Mail;
 using Alvono.Mail.Smtp;
 using Alvono.Security;
-
-using Microsoft.Win32;
 
 namespace Alvono.Obretix
 {

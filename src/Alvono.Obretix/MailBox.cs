@@ -1,13 +1,8 @@
 using System;
 using System.Collections;
 using Alvono.Obretix.Mail;
-using Microsoft.Win32;
-using System.Net.Sockets;
 using Alvono.Mail.Pop3;
-using Alvono.Mail.Smtp;
 using Alvono.Security;
-
-using Alvono.Obretix.Utility;
 
 namespace Alvono.Obretix
 {

@@ -1,5 +1,3 @@
-using Alvono.Obretix.Mail;
-
 using Microsoft.Win32;
 
 namespace Alvono.Obretix

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Threading;
 
 namespace Alvono.Obretix

@@ -1,13 +1,10 @@
-using Alvono.Obretix;
 using Alvono.Obretix.Mail;
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Text;
 using System.Threading;
 using System.Net.Sockets;
 using Alvono.Mail.Pop3;
-using Alvono.Mail.Smtp;
 
 namespace Alvono.Obretix
 {

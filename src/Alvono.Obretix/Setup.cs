@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.ServiceProcess;
 using System.Collections;
 using Microsoft.Win32;
-using System.Runtime.InteropServices;
 using Alvono.Obretix.Utility;
 
 namespace Alvono.Obretix

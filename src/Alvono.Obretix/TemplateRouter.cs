@@ -1,4 +1,3 @@
-using System;
 using Alvono.Obretix.Mail;
 
 using Microsoft.Win32;

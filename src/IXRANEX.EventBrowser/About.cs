@@ -1,7 +1,3 @@
-using System;
-using System.ComponentModel;
-using System.Windows.Forms;
-
 namespace IXRANEX.EventBrowser
 {
 	public partial class About : System.Windows.Forms.Form
