@@ -78,7 +78,7 @@ namespace Alvono.Net
 		/// </summary>
 		protected Stream Stream
 		{
-			get { return UseSsl ? SslStream as Stream : this.GetStream() as Stream; }
+			get { return UseSsl ? SslStream as Stream : this.GetStream(); }
 		}
 		
 		/// <summary>
@@ -157,7 +157,7 @@ namespace Alvono.Net
 		public virtual new void Close()
 		{
 			Trace.WriteLine(String.Format("{0}: Closing...", this));
-			((TcpClient)this).Close();
+			base.Close();
 			OnReportActivity();
 			Trace.WriteLine(String.Format("{0}: Closed", this));
 		}

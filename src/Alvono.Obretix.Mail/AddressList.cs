@@ -69,10 +69,9 @@ namespace Alvono.Obretix.Mail {
 
 			bool InsideQuote = false;
 			bool GroupMode = false;
-			bool StopDelimiterFound = false;
 			bool BackSlashFound = false;
 			bool CanSplit = true;
-			char SplitChar = (char)0;
+			char SplitChar;
 			System.Text.StringBuilder S = new System.Text.StringBuilder(Input.Trim());
 			System.Text.StringBuilder SB = new System.Text.StringBuilder();
 

@@ -96,7 +96,7 @@ namespace Alvono.Obretix.Mail {
 			bool StopDelimiterFound = false;
 			bool BackSlashFound = false;
 			bool CanSplit = true;
-			char SplitChar = (char)0;
+			char SplitChar;
 			System.Text.StringBuilder Address = new System.Text.StringBuilder(input.Trim());
 			System.Text.StringBuilder SDisplay = new System.Text.StringBuilder();
 			System.Text.StringBuilder SValue = new System.Text.StringBuilder();
@@ -344,12 +344,8 @@ namespace Alvono.Obretix.Mail {
 		/// X-Rcpt-To lines accumulate. A line without a colon is neither decoded nor stored.
 		/// </summary>
 		public void Load(string Line) {
-			string Temp;
 			string Name;
 			string Value;
-
-			// Append line
-			Temp = Line;
 
 			// Split header
 			string[] Temps = Line.Split(":".ToCharArray(), 2);
@@ -383,7 +379,7 @@ namespace Alvono.Obretix.Mail {
 				}
 
 				// Append line
-				this.Add(Temp);
+				this.Add(Line);
 			}
 		}
 

@@ -112,15 +112,13 @@ namespace Alvono.Obretix
 
 		IPHostEntry GetHostEntry(string hostName)
 		{
-			IPHostEntry hostEntry = null;
 			try
 			{
-				hostEntry = Dns.GetHostEntry(hostName);
-				return hostEntry;
+				return Dns.GetHostEntry(hostName);
 			}
 			catch (System.Net.Sockets.SocketException)
 			{
-				hostEntry = new IPHostEntry();
+				IPHostEntry hostEntry = new IPHostEntry();
 				hostEntry.HostName = hostName;
 				hostEntry.AddressList = new IPAddress[] { IPAddress.Parse(hostName) };
 				return hostEntry;

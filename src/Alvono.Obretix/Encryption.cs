@@ -17,10 +17,10 @@ namespace Alvono.Obretix
 			int nRandomCount = rd.Next(sb.Length + 5);
 			byte bEncKey = (byte)rd.Next(256);
 			int nLengthXor = sb.Length;
-			bool bRandomAtStart = ((rd.Next(100) < 50) ? true : false);
+			bool bRandomAtStart = rd.Next(100) < 50;
 			if (bRandomAtStart)
 				nLengthXor |= 0x80;
-			al.Add((byte)((nLengthXor) ^ (byte)0xAA));
+			al.Add((byte)(nLengthXor ^ 0xAA));
 			al.Add((byte)(~bEncKey));
 			if (bRandomAtStart)
 				for (int i = 0; i < nRandomCount; i++)
@@ -39,10 +39,10 @@ namespace Alvono.Obretix
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 			if (source.Length < 2)
 				return "";
-			byte key1 = (byte)(source[0] ^ (byte)0xAA);
+			byte key1 = (byte)(source[0] ^ 0xAA);
 			int totalstart;
 			bool bok = ((key1 & 0x80) != 0);
-			key1 = (byte)(key1 & (byte)0x7F);
+			key1 = (byte)(key1 & 0x7F);
 			byte key2 = (byte)~source[1];
 			if (bok)
 				totalstart = source.Length - 1;

@@ -65,7 +65,7 @@ namespace Alvono.Obretix
 		
 		private static string RegistryPath(Guid mailboxId)
 		{
-			return Setup.ObretixKey + @"\" + @"Records" + @"\" + XmlConvert.ToString(mailboxId);
+			return Setup.ObretixKey + @"\Records\" + XmlConvert.ToString(mailboxId);
 		}
 		
 		public static void Clear(Guid mailboxId)

@@ -196,8 +196,7 @@ namespace Alvono.Obretix
 			try
 			{
 				Activity.ReportAction(mailbox.Id, "retrieving statistics"); 
-				MailBoxStatistic statistic = new MailBoxStatistic(pop3.Count, pop3.Size);
-				return statistic;
+				return new MailBoxStatistic(pop3.Count, pop3.Size);
 			}
 			catch (Exception e)
 			{
@@ -210,8 +209,7 @@ namespace Alvono.Obretix
 			try
 			{
 				Activity.ReportAction(mailbox.Id, String.Format("querying message {0} of {1}", messageNumber + 1, total.Count));
-				Alvono.Mail.IMessageData data = pop3.GetMessageData(messageNumber);
-				return data.Id;
+				return pop3.GetMessageData(messageNumber).Id;
 			}
 			catch (Exception e)
 			{
