@@ -103,7 +103,7 @@ namespace Alvono.Obretix
 			get { return port; }
 			set
 			{
-				if (value < 0 || value > 65535)
+				if (value < System.Net.IPEndPoint.MinPort || value > System.Net.IPEndPoint.MaxPort)
 					throw new ArgumentOutOfRangeException("Port");
 				port = value;
 			}

@@ -22,7 +22,7 @@ namespace Alvono.Obretix
 			account.Address = SafeRegistry.ReadString(Registry, EMailValue, "");
 			account.Disabled = SafeRegistry.ReadBool(Registry, DisabledValue, false);
 			account.Name = SafeRegistry.ReadString(Registry, NameValue, "");
-			account.Port = SafeRegistry.ReadInt(Registry, PortValue, 25);
+			account.Port = SafeRegistry.ReadInt(Registry, PortValue, Mail.SMTPProtocol.DefaultPort);
 			account.Host = SafeRegistry.ReadString(Registry, ServerValue, "");
 			account.Login = Encryption.DecryptHex(SafeRegistry.ReadString(Registry, LoginValue, ""));
 			account.Password = Encryption.DecryptHex(SafeRegistry.ReadString(Registry, PasswordValue, ""));

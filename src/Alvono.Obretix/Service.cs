@@ -36,7 +36,7 @@ namespace Alvono.Obretix
 			
 			if (Setup.Current.DisableConcurrentConnections) 
 			{
-				Timer timer = new Timer(new TimerCallback(ExecuteAll), null, TimeSpan.FromMilliseconds(-1),  interval);
+				Timer timer = new Timer(new TimerCallback(ExecuteAll), null, Timeout.InfiniteTimeSpan, interval);
 				timers.Add(timer);
 			}
 			else
@@ -45,7 +45,7 @@ namespace Alvono.Obretix
 				{
 					if (!mailbox.Disabled)
 					{
-						Timer timer = new Timer(new TimerCallback(ExecuteMailbox), mailbox, TimeSpan.FromMilliseconds(-1), interval);
+						Timer timer = new Timer(new TimerCallback(ExecuteMailbox), mailbox, Timeout.InfiniteTimeSpan, interval);
 						timers.Add(timer);
 					}
 				}
@@ -88,7 +88,7 @@ namespace Alvono.Obretix
 		{
 			foreach (Timer timer in timers)
 			{
-				timer.Change(TimeSpan.FromMilliseconds(-1), interval);
+				timer.Change(Timeout.InfiniteTimeSpan, interval);
 			}
 		}
 
