@@ -72,14 +72,14 @@ namespace Alvono.Obretix.Mail {
 			bool BackSlashFound = false;
 			bool CanSplit = true;
 			char SplitChar;
-			System.Text.StringBuilder S = new System.Text.StringBuilder(Input.Trim());
-			System.Text.StringBuilder SB = new System.Text.StringBuilder();
+			System.Text.StringBuilder Text = new System.Text.StringBuilder(Input.Trim());
+			System.Text.StringBuilder Current = new System.Text.StringBuilder();
 
 			value = Input;
 
 			// Loop
-			for(int CharPos = 0; CharPos < S.Length; CharPos++) {
-				SplitChar = S[CharPos];
+			for(int CharPos = 0; CharPos < Text.Length; CharPos++) {
+				SplitChar = Text[CharPos];
 
 				// Decode 
 				#region Decode
@@ -89,7 +89,7 @@ namespace Alvono.Obretix.Mail {
 				CanSplit = true;
 				if (SplitChar == '\\' || BackSlashFound) {
 					CanSplit = false;
-					SB.Append(SplitChar);
+					Current.Append(SplitChar);
 					if (! BackSlashFound) {
 						BackSlashFound = true;
 						continue;
@@ -103,45 +103,45 @@ namespace Alvono.Obretix.Mail {
 							if (! InsideQuote) {
 								GroupMode = true;
 							}
-							SB.Append(SplitChar);
+							Current.Append(SplitChar);
 							break;
 						case ',': 
 							if (! InsideQuote) {
 								if (GroupMode) {
-									SB.Append(SplitChar);
+									Current.Append(SplitChar);
 								} 
 								else {
 									// nothing stands before the comma that follows a group's semicolon
-									if (SB.Length > 0) {
-										Add(new Address(SB.ToString()));
+									if (Current.Length > 0) {
+										Add(new Address(Current.ToString()));
 									}
-									SB.Length = 0;
+									Current.Length = 0;
 								}
 							} 
 							else {
-								SB.Append(SplitChar);
+								Current.Append(SplitChar);
 							}
 							break;
 						case ';': 
 							if (! InsideQuote) {
 								if (GroupMode) {
-									Add(new AddressGroup(SB.ToString()));
+									Add(new AddressGroup(Current.ToString()));
 									GroupMode = false;
 								} 
 								else {
-									Add(new Address(SB.ToString()));
+									Add(new Address(Current.ToString()));
 								}
-								SB.Length = 0;
+								Current.Length = 0;
 							} 
 							else {
-								SB.Append(SplitChar);
+								Current.Append(SplitChar);
 							}
 							break;
 						case '"':
 							InsideQuote = ! InsideQuote;
 							break;
 						default:
-							SB.Append(SplitChar);
+							Current.Append(SplitChar);
 							break;
 					}
 				}
@@ -149,12 +149,12 @@ namespace Alvono.Obretix.Mail {
 				#endregion
 			}
 
-			if (SB.Length > 0) {
+			if (Current.Length > 0) {
 				if (GroupMode) {
-					Add(new AddressGroup(SB.ToString()));
+					Add(new AddressGroup(Current.ToString()));
 				}
 				else {
-					Add(new Address(SB.ToString()));
+					Add(new Address(Current.ToString()));
 				}
 			}
 
@@ -175,9 +175,9 @@ namespace Alvono.Obretix.Mail {
 
 			AddressList Recipients = new AddressList();
 
-			foreach (IAddress Adress in this) { 
-				foreach (IAddress Reciver in Adress.GetRecipients()) {
-					Recipients.Add(Reciver);
+			foreach (IAddress Item in this) { 
+				foreach (IAddress Recipient in Item.GetRecipients()) {
+					Recipients.Add(Recipient);
 				}
 			}
 

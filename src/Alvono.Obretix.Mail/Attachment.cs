@@ -17,7 +17,7 @@ namespace Alvono.Obretix.Mail {
 		#region Constructors
 
 		public Attachment() {
-			Type = Mime.ApplicationOcetStream;
+			Type = Mime.ApplicationOctetStream;
 			TransferEncoding = EncodingType.Base64;
 
 			data = new MemoryStream();
@@ -77,7 +77,7 @@ namespace Alvono.Obretix.Mail {
 
 		public const string MultipartAlternative = "multipart/alternative";
 
-		public const string ApplicationOcetStream = "application/octet-stream";
+		public const string ApplicationOctetStream = "application/octet-stream";
 
 		#endregion
 	}

@@ -93,7 +93,7 @@ namespace Alvono.Obretix.Mail {
 		#region Functions:IAddress implementation
 
 		void IAddress.Decode(string input) {
-			bool StopDelimiterFound = false;
+			bool InsideQuote = false;
 			bool BackSlashFound = false;
 			bool CanSplit = true;
 			char SplitChar;
@@ -136,10 +136,10 @@ namespace Alvono.Obretix.Mail {
 				if (CanSplit) {
 					switch(SplitChar) {
 						case '"':
-							StopDelimiterFound = !StopDelimiterFound;
+							InsideQuote = !InsideQuote;
 							break;
 						case '<':
-							if (StopDelimiterFound) {
+							if (InsideQuote) {
 								if (CurrentString != null) {
 									CurrentString.Append(SplitChar);
 								}
@@ -149,7 +149,7 @@ namespace Alvono.Obretix.Mail {
 							}
 							break;
 						case '>':
-							if (StopDelimiterFound) {
+							if (InsideQuote) {
 								if (CurrentString != null) {
 									CurrentString.Append(SplitChar);
 								}
@@ -348,10 +348,10 @@ namespace Alvono.Obretix.Mail {
 			string Value;
 
 			// Split header
-			string[] Temps = Line.Split(":".ToCharArray(), 2);
-			if (Temps.Length > 1) {
-				Name = Temps[0].Trim().ToLower();
-				Value = Temps[1].Trim();
+			string[] Parts = Line.Split(":".ToCharArray(), 2);
+			if (Parts.Length > 1) {
+				Name = Parts[0].Trim().ToLower();
+				Value = Parts[1].Trim();
 
 				// Decode
 				switch (Name) {
@@ -517,8 +517,8 @@ namespace Alvono.Obretix.Mail {
 
 			AddressList Recipients = new AddressList();
 
-			foreach (IAddress Adress in this) { 
-				Recipients.Add(Adress.GetRecipients());
+			foreach (IAddress Item in this) { 
+				Recipients.Add(Item.GetRecipients());
 			}
 
 			return Recipients;

@@ -39,17 +39,17 @@ namespace Alvono.Obretix
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 			if (source.Length < 2)
 				return "";
-			byte key1 = (byte)(source[0] ^ 0xAA);
-			int totalstart;
-			bool bok = ((key1 & 0x80) != 0);
-			key1 = (byte)(key1 & 0x7F);
-			byte key2 = (byte)~source[1];
-			if (bok)
-				totalstart = source.Length - 1;
+			byte bLength = (byte)(source[0] ^ 0xAA);
+			int nStart;
+			bool bRandomAtStart = ((bLength & 0x80) != 0);
+			bLength = (byte)(bLength & 0x7F);
+			byte bEncKey = (byte)~source[1];
+			if (bRandomAtStart)
+				nStart = source.Length - 1;
 			else
-				totalstart = key1 + 1;
-			for (int i = totalstart; i > 0 && sb.Length < key1; i--)
-				sb.Append(System.Convert.ToChar(source[i] ^ key2));
+				nStart = bLength + 1;
+			for (int i = nStart; i > 0 && sb.Length < bLength; i--)
+				sb.Append(System.Convert.ToChar(source[i] ^ bEncKey));
 			return sb.ToString();
 		}
 

@@ -63,24 +63,24 @@ namespace Alvono.Obretix
 			{
 				IMailRouter router = Router;
 
-				Hashtable List = new Hashtable(StringComparer.CurrentCultureIgnoreCase);				
+				Hashtable Destinations = new Hashtable(StringComparer.CurrentCultureIgnoreCase);				
 				foreach (Address HeaderAddress in Header.GetRecipients())
 				{
 					MailAccount Destination = router.RouteAddress(HeaderAddress);
 					if (Destination != null)
 					{
-						if (!List.ContainsKey(Destination.Address))
-							List.Add(Destination.Address, Destination);
+						if (!Destinations.ContainsKey(Destination.Address))
+							Destinations.Add(Destination.Address, Destination);
 					}
 				}
-				if (List.Count == 0)
+				if (Destinations.Count == 0)
 				{
 					//use default address
 					MailAccount Destination = router.RouteUndeliverable();
 					if (Destination != null)
-						List.Add(Destination.Address, Destination);
+						Destinations.Add(Destination.Address, Destination);
 				}
-				return new ArrayList(List.Values);
+				return new ArrayList(Destinations.Values);
 			}
 			throw new ApplicationException(String.Format("No forward target is set for {0}.", Name));
 		}
